@@ -197,7 +197,7 @@ namespace QBORegistryFixAdmin
 
         public static void fnDebug(string pId)
         {
-
+            Debug.WriteLine(pId);
         }
     }
 }
