@@ -3,7 +3,6 @@ using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 
 
 namespace QBORegistryFixAdmin
@@ -15,7 +14,7 @@ namespace QBORegistryFixAdmin
         private const string NL = "\r\n";
         private static string myCommand = Interaction.Command();
 
-        [STAThread, MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
+        [STAThread]
         public static void Main()
         {
             // Answering No ends the process here, before any registry access.
