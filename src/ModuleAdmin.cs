@@ -61,7 +61,7 @@ namespace QBORegistryFixAdmin
                     // elevated process, otherwise it throws into the catch.
                     registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Microsoft\\Internet Explorer\\MAIN\\FeatureControl\\FEATURE_BROWSER_EMULATION", true);
 #pragma warning restore CA1416 // Validate platform compatibility
-                    setting += "64 Bit Windows\r\n";
+                    setting += "64 Bit Windows" + NL;
                 }
                 else
                 {
@@ -145,9 +145,9 @@ namespace QBORegistryFixAdmin
                     // msg gains text only from failed entries, so an empty msg means every program
                     // in ListApp ended at pMSIEVer.
                     if (Operators.CompareString(msg, NIL, false) != 0)
-                        _ = Interaction.MsgBox("Failed" + "\r\n" + msg + NL + setting, MsgBoxStyle.OkOnly);
+                        Interaction.MsgBox("Failed" + NL + msg + NL + setting, MsgBoxStyle.OkOnly);
                     else
-                        _ = Interaction.MsgBox("Applied Successfully" + setting, MsgBoxStyle.OkOnly);
+                        Interaction.MsgBox("Applied Successfully" + setting, MsgBoxStyle.OkOnly);
 
                 }
             }
