@@ -84,8 +84,7 @@ namespace QBORegistryFixAdmin
                 {
                     foreach (string fName in ListApp)
                     {
-                        appName = fName;
-                        appName = appName + ".exe";
+                        appName = fName + ".exe";
                         string value = Convert.ToString(registryKey.GetValue(appName));
                         setting += "Program Key=" + appName + "/" + value + NL;
 
@@ -156,9 +155,8 @@ namespace QBORegistryFixAdmin
                 // Errors from any entry stop the remaining entries and skip the summary box; only
                 // the exception message is shown.
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
-                fnDebug("Set IE Key for Web Browser Control Application Admin Settings Failed " + e.Message);
-                Interaction.MsgBox("QBO Registry Fix Set IE Key for Web Browser Control Application Settings Failed " + e.Message, MsgBoxStyle.OkOnly);
+                fnDebug("Set IE Key for Web Browser Control Application Admin Settings Failed " + ex.Message);
+                Interaction.MsgBox("QBO Registry Fix Set IE Key for Web Browser Control Application Settings Failed " + ex.Message, MsgBoxStyle.OkOnly);
                 ProjectData.ClearProjectError();
             }
             finally
@@ -178,20 +176,16 @@ namespace QBORegistryFixAdmin
         /// </summary>
         private static void LaunchAs(string pName)
         {
-            Process process;
             if (Operators.CompareString(pName, NIL, false) == 0)
             {
                 pName = "QBORegistryFix.exe";
             }
-            ProcessStartInfo pStart = new ProcessStartInfo();
-            process = new Process();
-            ProcessStartInfo processStartInfo = pStart;
+            ProcessStartInfo processStartInfo = new ProcessStartInfo();
             processStartInfo.UseShellExecute = true;
-            processStartInfo.FileName = "" + pName;
+            processStartInfo.FileName = pName;
             processStartInfo.WindowStyle = ProcessWindowStyle.Normal;
             processStartInfo.Verb = "runas";
-            processStartInfo = null;
-            process = Process.Start(pStart);
+            Process.Start(processStartInfo);
         }
 
         public static void fnDebug(string pId)
